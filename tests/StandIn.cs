@@ -18,17 +18,17 @@ namespace Tests
     public class StandIn : IDisposable
     {
         public static readonly string Central = ConfigurationManager.ConnectionStrings["kardex.Properties.Settings.EasyGestionEmpresarialConnectionString"].ConnectionString;
+        public static readonly SqlConnectionStringBuilder Login = new SqlConnectionStringBuilder(Central);
         public static readonly string Pharmacy = new SqlConnectionStringBuilder(Central) { DataSource = "127.0.0.2" }.ConnectionString;
         public static readonly string Root = FindRoot(AppDomain.CurrentDomain.BaseDirectory);
         readonly Process process;
 
         public StandIn()
         {
-            var login = new SqlConnectionStringBuilder(Central);
             string dll = Directory.GetFiles(Path.Combine(Root, "stubs", "SqlServerStandIn", "bin"), "SqlServerStandIn.dll", SearchOption.AllDirectories)
                 .OrderByDescending(File.GetLastWriteTimeUtc).First();
             string schema = Path.Combine(Root, "001_ObvoMex", "sql", "EasyGestionEmpresarial.sql");
-            process = Process.Start(new ProcessStartInfo("dotnet", string.Format("\"{0}\" --user {1} --password {2} 127.0.0.1 \"{3}\" 127.0.0.2 \"{3}\"", dll, login.UserID, login.Password, schema))
+            process = Process.Start(new ProcessStartInfo("dotnet", string.Format("\"{0}\" --user {1} --password {2} 127.0.0.1 \"{3}\" 127.0.0.2 \"{3}\"", dll, Login.UserID, Login.Password, schema))
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true
