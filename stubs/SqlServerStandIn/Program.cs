@@ -198,10 +198,10 @@ class TdsConnection
         string name = nameLength == 0xFFFF ? (r.ReadUInt16() == 10 ? "sp_executesql" : "?") : new string(r.ReadChars(nameLength));
         r.ReadUInt16(); // option flags
         var parameters = new List<(string Name, object Value)>();
-        while (r.BaseStream.Position < r.BaseStream.Length)
-            parameters.Add((new string(r.ReadChars(r.ReadByte())), ReadValue(r)));
         try
         {
+            while (r.BaseStream.Position < r.BaseStream.Length)
+                parameters.Add((new string(r.ReadChars(r.ReadByte())), ReadValue(r)));
             if (!name.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase)) throw new NotSupportedException("Only sp_executesql is served, not " + name);
             var named = parameters.Skip(2).ToDictionary(p => p.Name, p => p.Value, StringComparer.OrdinalIgnoreCase);
             w.Done(0xFF, 0x11, 0xC1, session.Execute((string)parameters[0].Value, named, w, 0xFF));
@@ -221,29 +221,23 @@ class TdsConnection
     {
         r.ReadByte(); // status flags
         byte type = r.ReadByte();
-        if (type == 0xE7 || type == 0xA7 || type == 0xA5 || type == 0xAD)
+        if (type == 0xE7)
         {
             int max = r.ReadUInt16();
-            if (type != 0xA5 && type != 0xAD) r.ReadBytes(5); // collation
-            byte[] bytes;
-            if (max == 0xFFFF)
-            {
-                if (r.ReadUInt64() == ulong.MaxValue) return null; // PLP
-                var plp = new MemoryStream();
-                for (int chunk; (chunk = r.ReadInt32()) != 0;) plp.Write(r.ReadBytes(chunk));
-                bytes = plp.ToArray();
-            }
-            else
+            r.ReadBytes(5); // collation
+            if (max != 0xFFFF)
             {
                 int length = r.ReadUInt16();
-                if (length == 0xFFFF) return null;
-                bytes = r.ReadBytes(length);
+                return length == 0xFFFF ? null : Encoding.Unicode.GetString(r.ReadBytes(length));
             }
-            return type == 0xE7 ? Encoding.Unicode.GetString(bytes) : type == 0xA7 ? Encoding.Latin1.GetString(bytes) : bytes;
+            if (r.ReadUInt64() == ulong.MaxValue) return null; // nvarchar(max) comes as PLP chunks
+            var text = new MemoryStream();
+            for (int chunk; (chunk = r.ReadInt32()) != 0;) text.Write(r.ReadBytes(chunk));
+            return Encoding.Unicode.GetString(text.ToArray());
         }
         r.ReadByte(); // maximum length
-        byte precision = 0, scale = 0;
-        if (type == 0x6A || type == 0x6C) { precision = r.ReadByte(); scale = r.ReadByte(); }
+        byte scale = 0;
+        if (type == 0x6A || type == 0x6C) { r.ReadByte(); scale = r.ReadByte(); } // decimal, numeric: precision, scale
         int size = r.ReadByte();
         if (size == 0) return null;
         switch (type)
@@ -251,9 +245,7 @@ class TdsConnection
             case 0x26: return size == 1 ? r.ReadByte() : size == 2 ? r.ReadInt16() : size == 4 ? r.ReadInt32() : r.ReadInt64();
             case 0x68: return r.ReadByte() != 0;
             case 0x6D: return size == 4 ? r.ReadSingle() : r.ReadDouble();
-            case 0x6F:
-                if (size == 4) return new DateTime(1900, 1, 1).AddDays(r.ReadUInt16()).AddMinutes(r.ReadUInt16());
-                return new DateTime(1900, 1, 1).AddDays(r.ReadInt32()).AddMilliseconds(Math.Round(r.ReadUInt32() / 0.3));
+            case 0x6F: return new DateTime(1900, 1, 1).AddDays(r.ReadInt32()).AddMilliseconds(Math.Round(r.ReadUInt32() / 0.3));
             case 0x6A:
             case 0x6C:
                 bool positive = r.ReadByte() == 1;

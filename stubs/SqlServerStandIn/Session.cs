@@ -160,16 +160,15 @@ class Column
         var c = new Column { name = name, type = 0xE7 };
         if (t.StartsWith("bigint")) (c.type, c.size) = ((byte)0x26, (byte)8);
         else if (t.Contains("int")) (c.type, c.size) = ((byte)0x26, (byte)4);
-        else if (t.StartsWith("bit")) (c.type, c.size) = ((byte)0x68, (byte)1);
         else if (t.StartsWith("float") || t.StartsWith("real") || t.StartsWith("double")) (c.type, c.size) = ((byte)0x6D, (byte)8);
         else if (t.StartsWith("date")) (c.type, c.size) = ((byte)0x6F, (byte)8);
-        else if (t.StartsWith("decimal") || t.StartsWith("numeric") || t.StartsWith("money"))
+        else if (t.StartsWith("decimal") || t.StartsWith("numeric"))
         {
             var digits = Regex.Match(t, @"\(\s*(\d+)\s*(?:,\s*(\d+))?");
             c.type = 0x6A;
             c.size = 17;
             c.precision = digits.Success ? byte.Parse(digits.Groups[1].Value) : (byte)18;
-            c.scale = digits.Groups[2].Success ? byte.Parse(digits.Groups[2].Value) : t.StartsWith("money") ? (byte)4 : (byte)0;
+            c.scale = digits.Groups[2].Success ? byte.Parse(digits.Groups[2].Value) : (byte)0;
         }
         return c;
     }
@@ -208,10 +207,6 @@ class Column
                 w.Byte(size);
                 long number = Convert.ToInt64(value, culture);
                 w.Bytes(size == 8 ? BitConverter.GetBytes(number) : BitConverter.GetBytes(checked((int)number)));
-                break;
-            case 0x68:
-                w.Byte(1);
-                w.Byte(Convert.ToInt64(value, culture) != 0 ? 1 : 0);
                 break;
             case 0x6D:
                 w.Byte(8);
