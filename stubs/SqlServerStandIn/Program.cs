@@ -94,13 +94,15 @@ class TdsConnection
     {
         var data = new MemoryStream();
         var header = new byte[8];
+        byte status = 0; // the reset flag stands in the first packet, end of message in the last
         while (true)
         {
             if (!ReadExactly(header)) return (0, 0, null);
             var body = new byte[(header[2] << 8 | header[3]) - 8];
             if (!ReadExactly(body)) return (0, 0, null);
             data.Write(body);
-            if ((header[1] & 1) != 0) return (header[0], header[1], data.ToArray());
+            status |= header[1];
+            if ((header[1] & 1) != 0) return (header[0], status, data.ToArray());
         }
     }
 
