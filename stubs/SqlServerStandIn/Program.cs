@@ -49,7 +49,7 @@ class TdsConnection
     Session session;
     int packetSize = 4096;
     long transaction;
-    static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 }; // SQL_Latin1_General_CP1_CI_AS
+    public static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 }; // SQL_Latin1_General_CP1_CI_AS
 
     public TdsConnection(TcpClient client, string dir, string user, string password)
     {

@@ -181,7 +181,7 @@ class Column
         if (type == 0xE7)
         {
             w.UInt16(8000);
-            w.Bytes(new byte[] { 0x09, 0x04, 0xD0, 0x00, 0x34 });
+            w.Bytes(TdsConnection.Collation);
         }
         else w.Byte(size);
         if (type == 0x6A) { w.Byte(precision); w.Byte(scale); }
