@@ -58,6 +58,11 @@ namespace Tests
             Assert.Contains("columna_que_no_existe", answer);
             Assert.Equal(0, Count(StandIn.Pharmacy, "S5") + Count(StandIn.Central, "S6"));
             Assert.Equal("OK^{{P1,N.I.,S5,F,F05}}", Grabar(Movements("TRASPASOS", "S5", "F05"), new DataSet()));
+
+            // Saved without idbodega, the summary fails after both commits: the answer is the message.
+            DataSet sinBodega = Movements("TRASPASOS", "S7", "F05");
+            sinBodega.Tables[0].Columns.Remove("idbodega");
+            Assert.Contains("idbodega", Grabar(sinBodega, new DataSet()));
         }
     }
 }

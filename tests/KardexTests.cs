@@ -70,6 +70,8 @@ namespace Tests
             Assert.StartsWith("OK^", Book(xml));
             Assert.Equal(4, Count(StandIn.Central, "tbl_movinvent"));
             Assert.Equal(2, Count(StandIn.Pharmacy, "tbl_maestromovinvent"));
+            // A code listed twice with trailing spaces is one article of the catalogue.
+            Assert.StartsWith("OK^", Book(Xml(new[] { "A100 ", "1", "SOBRANTE" }, new[] { "A100 ", "1", "SOBRANTE" })));
         }
 
         [Fact]
@@ -134,6 +136,7 @@ namespace Tests
             Assert.Equal(30m, ds.Tables["tbl_maestromovinvent"].Rows[0]["monto"]);
 
             Assert.Null(Movement("NOEXISTE", "A100", 1));
+            Assert.NotNull(Movement("TRASPASOS", "A100", 1));
         }
 
         [Fact]

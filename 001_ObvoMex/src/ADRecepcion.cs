@@ -231,7 +231,7 @@ namespace ObvoMex
                                 " AND Estado='ACTIVO' " +
                                 "    GROUP BY fecha_mov,codigo_producto,NumeroSecuencialMovimiento " +
                                 "    ORDER BY codigo_producto,fecha_mov desc,NumeroSecuencialMovimiento DESC" +
-                                ")N ON k.NumeroSecuencialMovimiento=n.NumeroSecuencialMovimiento AND NUMBER=1 order by k.fecha_mov,k.NumeroSecuencialMovimiento";
+                                ")N ON k.NumeroSecuencialMovimiento=n.NumeroSecuencialMovimiento AND k.Oficina=@oficina AND k.idbodega=@idbodega AND k.Compania=@compania AND k.Sucursal=@sucursal AND NUMBER=1 order by k.fecha_mov,k.NumeroSecuencialMovimiento";
                 datatab = ejecutarSql(strsql, "tbl_movinvent", parametros.ToArray());
                 return datatab;
             }
@@ -721,9 +721,11 @@ namespace ObvoMex
             
             catch (Exception e)
             {
-                if (transaccionmatriz != null)
+                // A committed transaction has no connection left and is not rolled back.
+                if (transaccionmatriz != null && transaccionmatriz.Connection != null)
                     transaccionmatriz.Rollback();
-                transaccion.Rollback();
+                if (transaccion.Connection != null)
+                    transaccion.Rollback();
                 coneccion.Close(); cnMatriz.Close();
                 EventLog = new EventLog();
                 if (!EventLog.SourceExists("INCONSISTENCIA"))

@@ -58,6 +58,7 @@ namespace kardex
             System.Diagnostics.EventLog Correo = new System.Diagnostics.EventLog();//1
             montotmas = 0;
             montotmen = 0;
+            error = false;
 
             try{
                 this.compania = compania;
@@ -422,7 +423,7 @@ namespace kardex
             String costoinv = pos["costo_inv"].ToString();
            
             System.Data.DataView dv = new System.Data.DataView(dtarticulos);            
-            dv.RowFilter = "codigo='" + codigo_prod + "'";            
+            dv.RowFilter = "codigo='" + codigo_prod.Replace("'", "''") + "'";            
             System.Data.DataTable dt = dv.ToTable();            
             paso="S1";
 
@@ -495,7 +496,7 @@ namespace kardex
 
                     /************************************inicio de performance************************************/
                     paso = "S5";                    
-                    System.Data.DataRow[] filaveri = dtkardexart.Select("codigo_producto='" + codigo_prod + "'");//performance
+                    System.Data.DataRow[] filaveri = dtkardexart.Select("codigo_producto='" + codigo_prod.Replace("'", "''") + "'");//performance
 
                     dtkardexart.PrimaryKey= new System.Data.DataColumn[] { dtkardexart.Columns["codigo_producto"] };
             System.Data.DataRow datos = dtkardexart.Rows.Find(codigo_prod);//performance
@@ -556,7 +557,7 @@ namespace kardex
                         }
                         else
                         {
-                            if (total != 0)
+                            if (total != 0 && cantidadvender != 0)
                             {
                                 costounimas = valorcosto / cantidadvender;
                             }
@@ -574,7 +575,7 @@ namespace kardex
 
                                 pos["costo_total"] = costo_total - Convert.ToDecimal(pos["costo_inv"]);
 
-                        if (total != 0)
+                        if (total != 0 && cantidadvender != 0)
                         {
                             costounimas = valorcosto / cantidadvender;                            
                         }

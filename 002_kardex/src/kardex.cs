@@ -35,10 +35,10 @@ namespace kardex
                     foreach (DataRow fila in dtkardex.Rows)
                     {
                         if (codigoart.Equals(""))
-                            codigoart = "'" + sqlTexto(fila["codigo"]) + "'";
+                            codigoart = "'" + sqlTexto(fila["codigo"].ToString().Trim()) + "'";
                         else
                             if (!codigoart.Contains("'" + sqlTexto(fila["codigo"].ToString().Trim()) + "'"))
-                            codigoart = codigoart + ",'" + sqlTexto(fila["codigo"]) + "'";
+                            codigoart = codigoart + ",'" + sqlTexto(fila["codigo"].ToString().Trim()) + "'";
                     }
                     //Consultas articulos id de 002
                     dtMaestArt = kdx.sacarArticulos("002", codigoart);
@@ -165,6 +165,7 @@ namespace kardex
 
                         Ping myping = new Ping();
                         PingReply miresponse = myping.Send(ipserver, 2500);
+                        myping.Dispose();
                         string ponse = miresponse.Status.ToString();
                         if (ponse.Equals("Success"))
                         {
@@ -285,13 +286,13 @@ namespace kardex
         void registrarLog(string cadena)
         {
             EventLog ev = new EventLog();
-            ev = new EventLog();
             if (!EventLog.SourceExists("INCONSISTENCIA"))
             {
                 EventLog.CreateEventSource("INCONSISTENCIA", "Application");
             }
             ev.Source = "INCONSISTENCIA";
             ev.WriteEntry(cadena, EventLogEntryType.Warning);
+            ev.Dispose();
         }
 
         /// <summary>
@@ -406,7 +407,7 @@ namespace kardex
                 row2["fecha_mov"] = fechamov;
 
                 #region okito
-                DataRow[] datos = dtMaestArt.Select("codigo='" + fila["codigo"].ToString().Trim() + "'");
+                DataRow[] datos = dtMaestArt.Select("codigo='" + sqlTexto(fila["codigo"].ToString().Trim()) + "'");
                 row2["cantidad"] = Convert.ToInt64(fila["cantidad"]) * Convert.ToInt64(datos[0]["valor_pos"]);
                 row2["precio"] = Math.Round((Convert.ToDecimal(datos[0]["ppp"])) / Convert.ToInt64(datos[0]["valor_pos"]), 4);
                 #endregion okito
