@@ -70,7 +70,7 @@ namespace ObvoMex
         /// Code and abbreviation filter only when non-empty. All three parameters are always sent,
         /// even when unused.
         /// </summary>
-        public DataTable sacarcausas(String cod_causa, String descripcion, String abrebviatura)
+        public DataTable sacarcausas(String cod_causa, String descripcion, String abreviatura)
         {
             DataTable datatab = new DataTable("tbl_tipocausa");
             try
@@ -80,7 +80,7 @@ namespace ObvoMex
                 {
                     strsql = strsql + " and TIPO_CAUSA=@cod_causa";
                 }
-                if (!abrebviatura.Equals(""))
+                if (!abreviatura.Equals(""))
                 {
                     strsql = strsql + " and abreviatura =@abreviatura";
                 }
@@ -88,7 +88,7 @@ namespace ObvoMex
                 datatab = ejecutarSql(strsql, "tbl_tipocausa",
                     new SqlParameter("@descripcion", descripcion),
                     new SqlParameter("@cod_causa", cod_causa),
-                    new SqlParameter("@abreviatura", abrebviatura));
+                    new SqlParameter("@abreviatura", abreviatura));
                 return datatab;
             }
             catch (Exception) { return datatab; }
@@ -303,7 +303,6 @@ namespace ObvoMex
         /// </summary>
         private DataTable ejecutarSql(String sql, String tabla, params SqlParameter[] parametros)
         {
-            EventLog EventLog = new EventLog();
             try
             {
                  
@@ -329,14 +328,14 @@ namespace ObvoMex
             }
             catch (Exception e)
             {
-                EventLog = new EventLog();
+                EventLog eventLog = new EventLog();
                 if (!EventLog.SourceExists("INCONSISTENCIA"))
                     EventLog.CreateEventSource("INCONSISTENCIA", "Application");
                 // Create an EventLog instance and assign its source.
-                EventLog.Source = "INCONSISTENCIA";
+                eventLog.Source = "INCONSISTENCIA";
 
                 // Write a warning entry to the event log.   
-                EventLog.WriteEntry("Kardex" + e.Message + " Kardex Funcion TablasKardex", EventLogEntryType.Warning);
+                eventLog.WriteEntry("Kardex" + e.Message + " Kardex Funcion TablasKardex", EventLogEntryType.Warning);
                 coneccion.Close();
                 return null;
             }
@@ -410,8 +409,6 @@ namespace ObvoMex
         /// </summary>
         public string grabar(DataSet dsorigen, DataSet dsdestino, string ipserver, string usuario, string clave, List<noInsert> noInsert)
         {
-            EventLog EventLog = new EventLog();
-            
             coneccion.Open();
             SqlTransaction transaccion = coneccion.BeginTransaction("sqlgrabarMat");
             SqlConnection cnMatriz = new SqlConnection();
@@ -429,9 +426,9 @@ namespace ObvoMex
                 SqlCommand sqlInsertMatriz = new SqlCommand();
                 sqlInsertMatriz.Connection = cnMatriz;
                 sqlInsertMatriz.Transaction = transaccionmatriz;
-                SqlCommand sqlDelete = new SqlCommand();
-                sqlDelete.Transaction = transaccion;
-                sqlDelete.Connection = coneccion;
+                SqlCommand sqlInsertLocal = new SqlCommand();
+                sqlInsertLocal.Transaction = transaccion;
+                sqlInsertLocal.Connection = coneccion;
 
                 foreach (DataTable dt in dsorigen.Tables)
                 {
@@ -553,18 +550,18 @@ namespace ObvoMex
                         case "TBL_ARTICULOS":
                             foreach (DataRow drow in dt.Rows)
                             {
-                                sqlDelete.Parameters.Clear();
-                                sqlDelete.CommandText = "update tbl_articulos set existencias=" + agregarParametro(sqlDelete, drow["existencias"]) + " where codigo=" + agregarParametro(sqlDelete, drow["codigo"]);
-                                sqlDelete.ExecuteNonQuery();
+                                sqlInsertLocal.Parameters.Clear();
+                                sqlInsertLocal.CommandText = "update tbl_articulos set existencias=" + agregarParametro(sqlInsertLocal, drow["existencias"]) + " where codigo=" + agregarParametro(sqlInsertLocal, drow["codigo"]);
+                                sqlInsertLocal.ExecuteNonQuery();
                             }
                             break;
 
                         case "TBL_BODEGAPRODUCTO":
                             foreach (DataRow drow in dt.Rows)
                             {
-                                sqlDelete.Parameters.Clear();
-                                sqlDelete.CommandText = "update tbl_bodegaproducto set existencias=" + agregarParametro(sqlDelete, drow["existencias"]) + " where codigo=" + agregarParametro(sqlDelete, drow["codigo"]) + " and idbodega=" + agregarParametro(sqlDelete, drow["idbodega"]);
-                                sqlDelete.ExecuteNonQuery();
+                                sqlInsertLocal.Parameters.Clear();
+                                sqlInsertLocal.CommandText = "update tbl_bodegaproducto set existencias=" + agregarParametro(sqlInsertLocal, drow["existencias"]) + " where codigo=" + agregarParametro(sqlInsertLocal, drow["codigo"]) + " and idbodega=" + agregarParametro(sqlInsertLocal, drow["idbodega"]);
+                                sqlInsertLocal.ExecuteNonQuery();
                             }
                             break;
 
@@ -581,8 +578,8 @@ namespace ObvoMex
                                 }
                                 if (insertar)
                                 {
-                                    sqlDelete.CommandText = "insert into TBL_MAESTROMOVINVENT (";
-                                    sqlDelete.Parameters.Clear();
+                                    sqlInsertLocal.CommandText = "insert into TBL_MAESTROMOVINVENT (";
+                                    sqlInsertLocal.Parameters.Clear();
                                     string campos = "", valores = "";
                                     foreach (DataColumn dc in dt.Columns)
                                     {
@@ -592,12 +589,12 @@ namespace ObvoMex
                                             campos = campos + "," + dc.ColumnName;
 
                                         if (valores.Equals(""))
-                                            valores += agregarParametro(sqlDelete, drow[dc.ColumnName]);
+                                            valores += agregarParametro(sqlInsertLocal, drow[dc.ColumnName]);
                                         else
-                                            valores = valores + "," + agregarParametro(sqlDelete, drow[dc.ColumnName]);
+                                            valores = valores + "," + agregarParametro(sqlInsertLocal, drow[dc.ColumnName]);
                                     }
-                                    sqlDelete.CommandText += campos + ") values (" + valores + ")";
-                                    sqlDelete.ExecuteNonQuery();
+                                    sqlInsertLocal.CommandText += campos + ") values (" + valores + ")";
+                                    sqlInsertLocal.ExecuteNonQuery();
                                 }
                             }
 
@@ -616,8 +613,8 @@ namespace ObvoMex
                                 }
                                 if (insertar)
                                 {
-                                    sqlDelete.CommandText = "insert into TBL_MOVINVENT (";
-                                    sqlDelete.Parameters.Clear();
+                                    sqlInsertLocal.CommandText = "insert into TBL_MOVINVENT (";
+                                    sqlInsertLocal.Parameters.Clear();
                                     string campos = "", valores = "";
                                     foreach (DataColumn dc in dt.Columns)
                                     {
@@ -629,13 +626,13 @@ namespace ObvoMex
                                                 campos = campos + "," + dc.ColumnName;
 
                                             if (valores.Equals(""))
-                                                valores += agregarParametro(sqlDelete, drow[dc.ColumnName]);
+                                                valores += agregarParametro(sqlInsertLocal, drow[dc.ColumnName]);
                                             else
-                                                valores = valores + "," + agregarParametro(sqlDelete, drow[dc.ColumnName]);
+                                                valores = valores + "," + agregarParametro(sqlInsertLocal, drow[dc.ColumnName]);
                                         }
                                     }
-                                    sqlDelete.CommandText += campos + ") values (" + valores + ")";
-                                    sqlDelete.ExecuteNonQuery();
+                                    sqlInsertLocal.CommandText += campos + ") values (" + valores + ")";
+                                    sqlInsertLocal.ExecuteNonQuery();
                                 }
                             }
                             break;
@@ -727,14 +724,14 @@ namespace ObvoMex
                 if (transaccion.Connection != null)
                     transaccion.Rollback();
                 coneccion.Close(); cnMatriz.Close();
-                EventLog = new EventLog();
+                EventLog eventLog = new EventLog();
                 if (!EventLog.SourceExists("INCONSISTENCIA"))
                     EventLog.CreateEventSource("INCONSISTENCIA", "Application");
                 // Create an EventLog instance and assign its source.
-                EventLog.Source = "INCONSISTENCIA";
+                eventLog.Source = "INCONSISTENCIA";
 
                 // Write a warning entry to the event log.   
-                EventLog.WriteEntry("INCONSISTENCIA" + e.Message + " INCONSISTENCIA Funcion Grabar", EventLogEntryType.Warning);
+                eventLog.WriteEntry("INCONSISTENCIA" + e.Message + " INCONSISTENCIA Funcion Grabar", EventLogEntryType.Warning);
                 // Callers tell failure from success only by the missing "OK" prefix.
                 return e.Message;
             }
@@ -758,14 +755,14 @@ namespace ObvoMex
             }
             catch (Exception e)
             {
-                EventLog EventLog = new EventLog();
+                EventLog eventLog = new EventLog();
                 if (!EventLog.SourceExists("INCONSISTENCIA"))
                     EventLog.CreateEventSource("INCONSISTENCIA", "Application");
                 // Create an EventLog instance and assign its source.
-                EventLog.Source = "INCONSISTENCIA";
+                eventLog.Source = "INCONSISTENCIA";
 
                 // Write a warning entry to the event log.   
-                EventLog.WriteEntry("INCONSISTENCIA" + e.Message + " INCONSISTENCIA Funcion Ver Tipo", EventLogEntryType.Warning);
+                eventLog.WriteEntry("INCONSISTENCIA" + e.Message + " INCONSISTENCIA Funcion Ver Tipo", EventLogEntryType.Warning);
                 return null;
             }
         }

@@ -1,6 +1,3 @@
-using System.Runtime.Remoting.Metadata.W3cXsd2001;
-using static System.Net.Mime.MediaTypeNames;
-
 namespace ObvoMex
 {
     /// <summary>

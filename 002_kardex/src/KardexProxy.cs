@@ -55,7 +55,6 @@ namespace kardex
 
         public System.Data.DataSet TablasKardex(System.Data.DataTable dtCabMovInvent, System.Data.DataTable dtDetMovInvent, Boolean cargarini, string oficina,string idbodega,string compania,string sucursal,bool farmacia)
         {
-            System.Diagnostics.EventLog Correo = new System.Diagnostics.EventLog();//1
             montotmas = 0;
             montotmen = 0;
             error = false;
@@ -70,12 +69,12 @@ namespace kardex
             }
             catch (Exception ex)
            { 
-                Correo = new System.Diagnostics.EventLog();//1
-                bool existe = System.Diagnostics.EventLog.SourceExists("INCONSISTENCIA");//V2
+                System.Diagnostics.EventLog eventLog = new System.Diagnostics.EventLog();
+                bool existe = System.Diagnostics.EventLog.SourceExists("INCONSISTENCIA");
                 if (!existe)
-                    System.Diagnostics.EventLog.CreateEventSource("INCONSISTENCIA", "Application");//3
-                Correo.Source = "INCONSISTENCIA";//4
-                Correo.WriteEntry("Kardex" + ex.Message + " Kardex Funcion TablasKardex", System.Diagnostics.EventLogEntryType.Warning);//6
+                    System.Diagnostics.EventLog.CreateEventSource("INCONSISTENCIA", "Application");
+                eventLog.Source = "INCONSISTENCIA";
+                eventLog.WriteEntry("Kardex" + ex.Message + " Kardex Funcion TablasKardex", System.Diagnostics.EventLogEntryType.Warning);
                return null;
             }
 
@@ -165,9 +164,9 @@ namespace kardex
         }
 
      
-        public System.Data.DataTable sacarcausas(String cod_causa, String descripcion,String abrebviatura)
+        public System.Data.DataTable sacarcausas(String cod_causa, String descripcion,String abreviatura)
         {
-            return adRecepcion.sacarcausas(cod_causa, descripcion, abrebviatura);
+            return adRecepcion.sacarcausas(cod_causa, descripcion, abreviatura);
         }
 
         public System.Data.DataTable sacarMovimientos(String tipo_movimiento)
@@ -201,9 +200,7 @@ namespace kardex
                     {
                         
                         String eos = vertipo(pos["tipo_mov"].ToString());
-                        Int64 total =0;
-                        
-                            total = moverexistenciafarm(pos["codigo_producto"].ToString(), pos["cantidad"].ToString(), eos, cargarini);
+                        Int64 total = moverexistenciafarm(pos["codigo_producto"].ToString(), pos["cantidad"].ToString(), eos, cargarini);
                             
                         //calcular los costos
                         valorizarcosto(dtkardex, total, pos, afectacosto(pos["tipo_mov"].ToString()), eos,dtCabMovInvent);
@@ -218,19 +215,17 @@ namespace kardex
                 System.Data.DataView dv = new System.Data.DataView(dtmovimientos);
                 dv.RowFilter = "tipo_mov='"+ tipo +"'";
                 System.Data.DataTable dt = dv.ToTable();
-                string returnValue;
-                   returnValue= dt.Rows[0]["naturaleza"].ToString().Trim();
-                return returnValue;
+                return dt.Rows[0]["naturaleza"].ToString().Trim();
             }
             catch (Exception ex)
         {
           
-            System.Diagnostics.EventLog Correo = new System.Diagnostics.EventLog();//1
-            bool existe = System.Diagnostics.EventLog.SourceExists("INCONSISTENCIA");//V2
+            System.Diagnostics.EventLog eventLog = new System.Diagnostics.EventLog();
+            bool existe = System.Diagnostics.EventLog.SourceExists("INCONSISTENCIA");
             if (!existe)
-                System.Diagnostics.EventLog.CreateEventSource("INCONSISTENCIA", "Application");//3
-            Correo.Source = "INCONSISTENCIA";//4
-            Correo.WriteEntry("Kardex" + ex.Message + " Kardex Funcion Ver Tipo", System.Diagnostics.EventLogEntryType.Warning);//6
+                System.Diagnostics.EventLog.CreateEventSource("INCONSISTENCIA", "Application");
+            eventLog.Source = "INCONSISTENCIA";
+            eventLog.WriteEntry("Kardex" + ex.Message + " Kardex Funcion Ver Tipo", System.Diagnostics.EventLogEntryType.Warning);
             
             error = true;
             return null;
@@ -243,18 +238,17 @@ namespace kardex
                 System.Data.DataView dv = new System.Data.DataView(dtmovimientos);
                 dv.RowFilter = "tipo_mov='" + tipo + "'";
                 System.Data.DataTable dt = dv.ToTable();
-                bool returnvalue = dt.Rows[0]["afecta_costo"].ToString().Equals("N") ? false : true;
-                return returnvalue;
+                return !dt.Rows[0]["afecta_costo"].ToString().Equals("N");
             }
             catch (Exception ex)
         {
             
-            System.Diagnostics.EventLog Correo = new System.Diagnostics.EventLog();//1
-            bool existe = System.Diagnostics.EventLog.SourceExists("INCONSISTENCIA");//V2
+            System.Diagnostics.EventLog eventLog = new System.Diagnostics.EventLog();
+            bool existe = System.Diagnostics.EventLog.SourceExists("INCONSISTENCIA");
             if (!existe)
-                System.Diagnostics.EventLog.CreateEventSource("INCONSISTENCIA", "Application");//3
-            Correo.Source = "INCONSISTENCIA";//4
-            Correo.WriteEntry("Kardex" + ex.Message + " Kardex Funcion Afecta Costo", System.Diagnostics.EventLogEntryType.Warning);//6
+                System.Diagnostics.EventLog.CreateEventSource("INCONSISTENCIA", "Application");
+            eventLog.Source = "INCONSISTENCIA";
+            eventLog.WriteEntry("Kardex" + ex.Message + " Kardex Funcion Afecta Costo", System.Diagnostics.EventLogEntryType.Warning);
             
             error = true;
             return false;
@@ -266,12 +260,7 @@ namespace kardex
             System.Data.DataView dv = new System.Data.DataView(dtmovimientos);
             dv.RowFilter = "tipo_mov='" + tipo + "'";
             System.Data.DataTable dt = dv.ToTable();
-          
-            string returnValue;
-                returnValue = dt.Rows[0]["tipo_costo"].ToString().Trim();
-
-          
-            return returnValue;
+            return dt.Rows[0]["tipo_costo"].ToString().Trim();
         }
         private String valorkardex(String articulo)
         {
@@ -289,12 +278,12 @@ namespace kardex
             catch (Exception ex)
         {
             
-            System.Diagnostics.EventLog Correo = new System.Diagnostics.EventLog();//1
-            bool existe = System.Diagnostics.EventLog.SourceExists("INCONSISTENCIA");//V2
+            System.Diagnostics.EventLog eventLog = new System.Diagnostics.EventLog();
+            bool existe = System.Diagnostics.EventLog.SourceExists("INCONSISTENCIA");
             if (!existe)
-                System.Diagnostics.EventLog.CreateEventSource("INCONSISTENCIA", "Application");//3
-            Correo.Source = "INCONSISTENCIA";//4
-            Correo.WriteEntry("Kardex" + ex.Message + " Kardex Funcion ValorKardex", System.Diagnostics.EventLogEntryType.Warning);//6
+                System.Diagnostics.EventLog.CreateEventSource("INCONSISTENCIA", "Application");
+            eventLog.Source = "INCONSISTENCIA";
+            eventLog.WriteEntry("Kardex" + ex.Message + " Kardex Funcion ValorKardex", System.Diagnostics.EventLogEntryType.Warning);
             
             error = true;
             return null;
@@ -349,9 +338,8 @@ namespace kardex
                     Int64 cant = Int64.Parse(cantidad);
                     Int64 enteroant = 0;
 
-                    System.Data.DataTable dtkardexart2 = dtkardexart;
-                    dtkardexart2.PrimaryKey = new System.Data.DataColumn[] { dtkardexart2.Columns["codigo_producto"] };
-                    System.Data.DataRow filkar = dtkardexart2.Rows.Find(articulo);//performance
+                    dtkardexart.PrimaryKey = new System.Data.DataColumn[] { dtkardexart.Columns["codigo_producto"] };
+                    System.Data.DataRow filkar = dtkardexart.Rows.Find(articulo);//performance
                     if (filkar != null)
                     {
                         enteroant = Convert.ToInt64(filkar["cantidad_total"]);
@@ -432,7 +420,7 @@ namespace kardex
             //en caso con cero no sirven para el modulo de farmacia
 
            
-            if (Decimal.Parse(precio) <= (Decimal.Parse("1")/100) || Decimal.Parse(costoinv) <= (Decimal.Parse("1") / 100))
+            if (Decimal.Parse(precio) <= 0.01m || Decimal.Parse(costoinv) <= 0.01m)
             {
                 if(farmacia)
                     precio = Math.Round((decimal.Parse( dt.Rows[0]["PPP"].ToString()) / Convert.ToInt64(valores)), 4).ToString();
@@ -613,12 +601,12 @@ namespace kardex
             catch (Exception ex)
             {
                 
-                System.Diagnostics.EventLog Correo = new System.Diagnostics.EventLog();//1
-                bool existe = System.Diagnostics.EventLog.SourceExists("INCONSISTENCIA");//V2
+                System.Diagnostics.EventLog eventLog = new System.Diagnostics.EventLog();
+                bool existe = System.Diagnostics.EventLog.SourceExists("INCONSISTENCIA");
                 if (!existe)
-                    System.Diagnostics.EventLog.CreateEventSource("INCONSISTENCIA", "Application");//3
-                Correo.Source = "INCONSISTENCIA";//4
-                Correo.WriteEntry("Kardex" + ex.Message + paso + "--" + paso2 + " Kardex Funcion valorizarcosto", System.Diagnostics.EventLogEntryType.Warning);//6
+                    System.Diagnostics.EventLog.CreateEventSource("INCONSISTENCIA", "Application");
+                eventLog.Source = "INCONSISTENCIA";
+                eventLog.WriteEntry("Kardex" + ex.Message + paso + "--" + paso2 + " Kardex Funcion valorizarcosto", System.Diagnostics.EventLogEntryType.Warning);
                 error = true;
             }
         }

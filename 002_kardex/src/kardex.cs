@@ -166,8 +166,7 @@ namespace kardex
                         Ping myping = new Ping();
                         PingReply miresponse = myping.Send(ipserver, 2500);
                         myping.Dispose();
-                        string ponse = miresponse.Status.ToString();
-                        if (ponse.Equals("Success"))
+                        if (miresponse.Status == IPStatus.Success)
                         {
                             if (dtkardexbod != null && dtkardexbod.Rows.Count > 0)
                                 dssasien = ingresarkardex(compania, sucursal, oficina, bodega
@@ -406,11 +405,11 @@ namespace kardex
                 row2["secuencial"] = i;
                 row2["fecha_mov"] = fechamov;
 
-                #region okito
+                #region cantidad y precio
                 DataRow[] datos = dtMaestArt.Select("codigo='" + sqlTexto(fila["codigo"].ToString().Trim()) + "'");
                 row2["cantidad"] = Convert.ToInt64(fila["cantidad"]) * Convert.ToInt64(datos[0]["valor_pos"]);
                 row2["precio"] = Math.Round((Convert.ToDecimal(datos[0]["ppp"])) / Convert.ToInt64(datos[0]["valor_pos"]), 4);
-                #endregion okito
+                #endregion cantidad y precio
                 row2["tx_referencia"] = "INCONSISTENCIA REF. INCONSISTENCIA " + oficinaorigen + " -> " + oficina + " #" + numKardex
                     + " TIPO TRS=" + tipotraspaso + " NUM TRS=" + numtraspaso + " NUM INCO=" + numInco;
                 row2["moneda"] = moneda;
