@@ -1,4 +1,4 @@
--- Example data for the central server (127.0.0.1), run after 001_ObvoMex/sql/EasyGestionEmpresarial.sql.
+-- Example data for the central server (127.0.0.1), run after ObvoMex/sql/EasyGestionEmpresarial.sql.
 USE EasyGestionEmpresarial
 GO
 INSERT INTO dbo.tbl_articulos (compania, codigo, existencias, valor_pos, ppp, fecha_mod_precios) VALUES

@@ -27,7 +27,7 @@ namespace Tests
         {
             string dll = Directory.GetFiles(Path.Combine(Root, "stubs", "SqlServerStandIn", "bin"), "SqlServerStandIn.dll", SearchOption.AllDirectories)
                 .OrderByDescending(File.GetLastWriteTimeUtc).First();
-            string schema = Path.Combine(Root, "001_ObvoMex", "sql", "EasyGestionEmpresarial.sql");
+            string schema = Path.Combine(Root, "ObvoMex", "sql", "EasyGestionEmpresarial.sql");
             process = Process.Start(new ProcessStartInfo("dotnet", string.Format("\"{0}\" --user {1} --password {2} 127.0.0.1 \"{3}\" 127.0.0.2 \"{3}\"", dll, Login.UserID, Login.Password, schema))
             {
                 UseShellExecute = false,
